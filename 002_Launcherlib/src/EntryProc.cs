@@ -1,0 +1,9 @@
+namespace Launcherlib
+{
+    /// <summary>
+    /// Empty placeholder type.
+    /// </summary>
+    class EntryProc
+    {
+    }
+}
