@@ -7,6 +7,10 @@ using System.Threading;
 using Microsoft.CSharp;
 using Xunit;
 
+// A file being copied while another test starts a process can't be run until that process has
+// started (Text file busy), so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
@@ -53,6 +57,8 @@ namespace Tests
             File.Copy("/bin/sleep", path, true);
             Process process = Process.Start(new ProcessStartInfo(path, seconds.ToString()) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(path) });
             _started.Add(process);
+            // Mono returns before the child has run the file; then its command line names it.
+            Assert.True(WaitFor(() => File.ReadAllText("/proc/" + process.Id + "/cmdline").StartsWith(path)));
             return process;
         }
 

@@ -81,7 +81,9 @@ namespace Tests
             Assert.Equal(0, result.ExitCode);
             AssertUpdatedAndStarted();
             Assert.True(target.HasExited);
-            Assert.Equal(closed, File.ReadAllText(LogFile).Contains("Matando PID " + target.Id));
+            string log = File.ReadAllText(LogFile);
+            Assert.Equal(closed, log.Contains("Cerrando PID " + target.Id));
+            Assert.True(!ownerForm || log.Contains("Matando PID " + target.Id));
             Assert.False(otherCopy.HasExited);
         }
 
