@@ -7,8 +7,8 @@ using System.Threading;
 using Microsoft.CSharp;
 using Xunit;
 
-// A file being copied while another test starts a process can't be run until that process has
-// started (Text file busy), so tests run one at a time.
+// A process that another test starts while a file is being copied holds that file open for
+// writing until it runs its own, so running the copy could fail (Text file busy): one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests

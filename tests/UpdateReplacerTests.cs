@@ -65,12 +65,13 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(2, false, false)]
-        [InlineData(600, false, true)]
-        [InlineData(600, true, true)]
-        public void RunningTargetIsAwaitedOrClosed(int seconds, bool ownerForm, bool closed)
+        [InlineData(false, false)]
+        [InlineData(false, true)]
+        [InlineData(true, true)]
+        public void RunningTargetIsAwaitedOrClosed(bool ownerForm, bool closed)
         {
-            Process target = StartNativeCopy(Destino, seconds);
+            // One that exits by itself within the timeout is waited for; one that runs on is closed.
+            Process target = StartNativeCopy(Destino, closed ? 600 : 2);
             Process otherCopy = StartNativeCopy(Path.Combine(Dir, "otra", "App.exe"), 600);
             WriteApp(Nuevo, "2.0.0.0");
 
