@@ -131,7 +131,9 @@ namespace UpdateReplacer
                 bool fileLocked = IsFileLocked(destinoPath);
 
                 // Comprobar proceso
-                bool procAlive = !string.IsNullOrEmpty(processName) && Process.GetProcessesByName(processName).Any();
+                var procs = string.IsNullOrEmpty(processName) ? new Process[0] : Process.GetProcessesByName(processName);
+                bool procAlive = procs.Any();
+                foreach (var p in procs) p.Dispose();
 
                 if (!procAlive && !fileLocked)
                     return true;

@@ -287,7 +287,8 @@ namespace UpdateReplacer
         /// <summary>
         /// Filters by name first and then by full normalized path, so copies of the same program
         /// installed elsewhere keep running. A process whose path cannot be read gives an empty
-        /// string and never matches, because the destination is always a full path.
+        /// string and never matches, because the destination is always a full path. The processes
+        /// filtered out are disposed here.
         /// </summary>
         private static Process[] GetTargetProcesses(string destinoPath, string processName)
         {
@@ -298,9 +299,17 @@ namespace UpdateReplacer
 
             string normalizedDestino = NormalizePath(destinoPath);
 
-            return Process.GetProcessesByName(processName)
+            Process[] processes = Process.GetProcessesByName(processName);
+            Process[] targets = processes
                 .Where(p => string.Equals(NormalizePath(GetProcessPath(p)), normalizedDestino, StringComparison.OrdinalIgnoreCase))
                 .ToArray();
+
+            foreach (Process process in processes.Except(targets))
+            {
+                process.Dispose();
+            }
+
+            return targets;
         }
 
         /// <summary>

@@ -16,8 +16,10 @@ namespace Launcherlib
             Mutex MutexF = null;
             try
             {
-                // Only checks that the mutex exists; it is never waited on or released here.
+                // Only checks that the mutex exists; it is never waited on or released here, and
+                // its handle is closed at once.
                 MutexF = Mutex.OpenExisting("ZEROLAUNCHER_MUTEX_V7");
+                MutexF.Dispose();
                 buscarMutex = true;
             }
             catch (WaitHandleCannotBeOpenedException)
