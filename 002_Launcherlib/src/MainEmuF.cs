@@ -12,7 +12,7 @@ namespace Launcherlib
     {
         public static void EntryProc()
         {
-            bool buscarMutex;
+            bool mutexEncontrado;
             Mutex MutexF = null;
             try
             {
@@ -20,13 +20,13 @@ namespace Launcherlib
                 // its handle is closed at once.
                 MutexF = Mutex.OpenExisting("ZEROLAUNCHER_MUTEX_V7");
                 MutexF.Dispose();
-                buscarMutex = true;
+                mutexEncontrado = true;
             }
             catch (WaitHandleCannotBeOpenedException)
             {
-                buscarMutex = false;
+                mutexEncontrado = false;
             }
-            if (buscarMutex == false)
+            if (mutexEncontrado == false)
             {
                 // Relative path, so it resolves against the current working directory.
                 if (System.IO.File.Exists(@"Launcher.exe") == true)
