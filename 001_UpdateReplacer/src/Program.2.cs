@@ -29,7 +29,7 @@ namespace UpdateReplacer
                 int timeoutSeconds = 30;
                 // Only a positive integer overrides the default; "0", "-5" or non-numeric text
                 // keep 30 seconds.
-                if (args.Length >= 4 && int.TryParse(args[3], out int tmp) && tmp > 0) timeoutSeconds = tmp;
+                if (args.Length >= 4 && int.TryParse(args[3], out int parsedTimeout) && parsedTimeout > 0) timeoutSeconds = parsedTimeout;
 
                 Console.WriteLine($"Destino: {destinoPath}");
                 Console.WriteLine($"Nuevo: {newFilePath}");
